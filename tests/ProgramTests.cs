@@ -1,0 +1,56 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SoapClient.Tests
+{
+    public class ProgramTests
+    {
+        const string Stamp = @"\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\] \[EXE\] ";
+
+        // Runs a copy of the built program in a fresh folder under a pseudo-terminal, since it
+        // ends only at Console.ReadKey; presses a key once the output holds what is awaited.
+        static string[] Run(string? configure, params string[] awaited)
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            foreach (string file in new[] { "SoapClient.dll", "SoapClient.runtimeconfig.json" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(dir, file));
+            }
+            if (configure != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "configure.conf"), configure);
+            }
+            var start = new ProcessStartInfo("script") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir };
+            foreach (string arg in new[] { "-qec", $"dotnet '{dir}/SoapClient.dll'", "/dev/null" })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using Process p = Process.Start(start)!;
+            var output = new StringBuilder();
+            p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data?.TrimEnd('\r')); };
+            p.BeginOutputReadLine();
+            var watch = Stopwatch.StartNew();
+            string[] Lines() { lock (output) return output.ToString().Split('\n'); }
+            while (!awaited.All(a => Lines().Any(l => l.EndsWith(a))) && watch.Elapsed.TotalSeconds < 60)
+            {
+                Thread.Sleep(100);
+            }
+            p.StandardInput.Write("x");
+            p.StandardInput.Flush();
+            Assert.True(p.WaitForExit(30000), "the program did not end at a key");
+            p.WaitForExit();
+            return Lines();
+        }
+
+        [Fact]
+        public void MissingConfigureHalts()
+        {
+            string[] lines = Run(null, "Configure Files Missing");
+            Assert.Contains(lines, l => Regex.IsMatch(l, Stamp + @"\[Halt\] Configure Files Missing$"));
+            Assert.DoesNotContain(lines, l => l.Contains("[Logging]"));
+        }
+
+    }
+}
