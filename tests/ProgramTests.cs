@@ -52,5 +52,19 @@ namespace SoapClient.Tests
             Assert.DoesNotContain(lines, l => l.Contains("[Logging]"));
         }
 
+        [Fact]
+        public void WholeRunHandsEachRowToThePhpApplication()
+        {
+            string app = Directory.CreateTempSubdirectory("app=").FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "client.php"), Path.Combine(app, "client.php"));
+            File.WriteAllText(Path.Combine(app, "rows.txt"), "1001\nab\"c\\\n");
+            string[] expected = { "Wrote 2 ids to data.txt", "Handled id 1001", "Handled id abc" };
+            string[] lines = Run($"# settings\nexecute=php\nscript={app}\nmax=8\nmin=2\n", expected);
+            Assert.Contains(lines, l => Regex.IsMatch(l, Stamp + @"\[Logging\] Logging : Prepare for Fetch All Rows\.\.\.$"));
+            foreach (string line in expected)
+            {
+                Assert.Contains(lines, l => l.EndsWith(line));
+            }
+        }
     }
 }
