@@ -61,10 +61,11 @@ namespace SoapClient
                 }
             }
 
-            string PHPScript = scriptBase + "/client.php index/index/write";
+            string PHPScript = scriptBase + "/client.php";
             Process p = new Process();
             p.StartInfo.FileName = phpExecute;
-            p.StartInfo.Arguments = PHPScript;
+            p.StartInfo.ArgumentList.Add(PHPScript);
+            p.StartInfo.ArgumentList.Add("index/index/write");
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
@@ -116,13 +117,14 @@ namespace SoapClient
         static void runPHP(object awbno)
         {
             string temp = awbno as string;
-            // Quotes and trailing backslashes are removed so the id cannot close the quoted
-            // argument early. For example, ab"c\ becomes abc.
+            // Quotes and trailing backslashes are removed from the id. For example, ab"c\
+            // becomes abc.
             string id = (temp ?? "").Replace("\"", "").TrimEnd('\\');
-            string PHPScript = scriptBase + "/client.php \"index/index/index/id/" + id + "\"";
+            string PHPScript = scriptBase + "/client.php";
             Process p = new Process();
             p.StartInfo.FileName = phpExecute;
-            p.StartInfo.Arguments = PHPScript;
+            p.StartInfo.ArgumentList.Add(PHPScript);
+            p.StartInfo.ArgumentList.Add("index/index/index/id/" + id);
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;

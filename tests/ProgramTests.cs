@@ -55,7 +55,8 @@ namespace SoapClient.Tests
         [Fact]
         public void WholeRunHandsEachRowToThePhpApplication()
         {
-            string app = Directory.CreateTempSubdirectory("app=").FullName;
+            // The folder's name holds a space.
+            string app = Directory.CreateTempSubdirectory("app= ").FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "client.php"), Path.Combine(app, "client.php"));
             File.WriteAllText(Path.Combine(app, "rows.txt"), "1001\nab\"c\\\n");
             string[] expected = { "Wrote 2 ids to data.txt", "Handled id 1001", "Handled id abc" };
