@@ -72,6 +72,9 @@ namespace SoapClient
             p.StartInfo.RedirectStandardInput = true;
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
+            // Standard error is drained in the background, so a child that writes much to it
+            // does not block.
+            p.BeginErrorReadLine();
 
             StreamReader output = p.StandardOutput;
             // Standard output is read to the end before WaitForExit, because waiting first can
@@ -131,6 +134,7 @@ namespace SoapClient
             p.StartInfo.RedirectStandardInput = true;
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
+            p.BeginErrorReadLine();
 
             StreamReader output = p.StandardOutput;
             while (!output.EndOfStream)

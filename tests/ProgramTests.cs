@@ -55,9 +55,10 @@ namespace SoapClient.Tests
         [Fact]
         public void WholeRunHandsEachRowToThePhpApplication()
         {
-            // The folder's name holds a space.
+            // The folder's name holds a space, and the application writes much to standard error.
             string app = Directory.CreateTempSubdirectory("app= ").FullName;
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "client.php"), Path.Combine(app, "client.php"));
+            string client = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "client.php"));
+            File.WriteAllText(Path.Combine(app, "client.php"), client.Replace("<?php", "<?php fwrite(STDERR, str_repeat(\"notice\\n\", 20000));"));
             File.WriteAllText(Path.Combine(app, "rows.txt"), "1001\nab\"c\\\n");
             string[] expected = { "Wrote 2 ids to data.txt", "Handled id 1001", "Handled id abc" };
             string[] lines = Run($"# settings\nexecute=php\nscript={app}\nmax=8\nmin=2\n", expected);
