@@ -86,6 +86,7 @@ namespace SoapClient
             p.WaitForExit();
             output.Close();
             output.Dispose();
+            p.Dispose();
 
             // data.txt is read only after the preparing run has exited, since that run writes the
             // list.
@@ -144,6 +145,7 @@ namespace SoapClient
             p.WaitForExit();
             output.Close();
             output.Dispose();
+            p.Dispose();
         }
     }
 }
