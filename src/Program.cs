@@ -36,27 +36,27 @@ namespace SoapClient
                 // The text after the first '=' becomes the setting and the text before it the
                 // name, so a value may itself contain '='. Names are matched exactly and
                 // case-sensitively, with no trimming.
-                string key = row.Substring((pos + 1));
-                string value = row.Substring(0, pos);
-                if (value.Equals("execute"))
+                string value = row.Substring(pos + 1);
+                string key = row.Substring(0, pos);
+                if (key.Equals("execute"))
                 {
-                    phpExecute = key;
+                    phpExecute = value;
                 }
-                if (value.Equals("script"))
+                if (key.Equals("script"))
                 {
-                    scriptBase = key;
+                    scriptBase = value;
                 }
-                if (value.Equals("max"))
+                if (key.Equals("max"))
                 {
                     // A value outside the Int16 range, or one that is not a number, throws here
                     // and ends the run. When max and min are both given, their order in the file
                     // decides whether each call takes effect.
-                    short m = Convert.ToInt16(key);
+                    short m = Convert.ToInt16(value);
                     ThreadPool.SetMaxThreads(m, m);
                 }
-                if (value.Equals("min"))
+                if (key.Equals("min"))
                 {
-                    short m = Convert.ToInt16(key);
+                    short m = Convert.ToInt16(value);
                     ThreadPool.SetMinThreads(m, m);
                 }
             }
