@@ -120,10 +120,9 @@ namespace SoapClient
         }
         static void runPHP(object awbno)
         {
-            string temp = awbno as string;
             // Quotes and trailing backslashes are removed from the id. For example, ab"c\
             // becomes abc.
-            string id = (temp ?? "").Replace("\"", "").TrimEnd('\\');
+            string id = (awbno as string ?? "").Replace("\"", "").TrimEnd('\\');
             string PHPScript = scriptBase + "/client.php";
             Process p = new Process();
             p.StartInfo.FileName = phpExecute;
